@@ -97,7 +97,7 @@ namespace Sonja
         private static void AddBandit2BodySonjaskindefSkin()
         {
             string bodyName = "Bandit2Body";
-            string skinNameToken = "sonjaskindef";
+            string skinName = "sonjaskindef";
             try
             {
                 SkinDef skin;
@@ -106,20 +106,20 @@ namespace Sonja
                 GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
                 if (!body)
                 {
-                    InstanceLogger.LogWarning($"Failed to add \"{skinNameToken}\" skin because \"{bodyName}\" doesn't exist");
+                    InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{bodyName}\" doesn't exist");
                     return;
                 }
                 ModelLocator modelLocator = body.GetComponent<ModelLocator>();
                 if (!modelLocator)
                 {
-                    InstanceLogger.LogWarning($"Failed to add \"{skinNameToken}\" skin to \"{bodyName}\" because it doesn't have \"{nameof(ModelLocator)}\" component");
+                    InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"{nameof(ModelLocator)}\" component");
                     return;
                 }
                 GameObject model = modelLocator.modelTransform.gameObject;
                 skinController = model ? model.GetComponent<ModelSkinController>() : null;
                 if (!skinController)
                 {
-                    InstanceLogger.LogWarning($"Failed to add \"{skinNameToken}\" skin to \"{bodyName}\" because it doesn't have \"{nameof(ModelSkinController)}\" component");
+                    InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"{nameof(ModelSkinController)}\" component");
                     return;
                 }
                 // Passing true also collects inactive renderers, so the indices below stay fixed
@@ -129,7 +129,7 @@ namespace Sonja
                 skin = ScriptableObject.CreateInstance<SkinDef>();
 
                 TryCatchThrow("Icon", () => skin.icon = SonjaPlugin.assetBundle.LoadAsset<Sprite>(@"Assets\SkinMods\Sonja\Icons\sonjaskindefIcon.png"));
-                skin.name = skinNameToken;
+                skin.name = skinName;
                 skin.nameToken = "ALRATEC_SKIN_SONJASKINDEF_NAME";
                 skin.rootObject = model;
                 // The first existing skin is the base, so the new skin applies on top of the
@@ -223,13 +223,13 @@ namespace Sonja
             }
             catch (FieldException exception)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinNameToken}\" skin to \"{bodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogWarning("Field causing issue: " + exception.Message);
                 InstanceLogger.LogError(exception.InnerException);
             }
             catch (Exception exception)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinNameToken}\" skin to \"{bodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogError(exception);
             }
 
